@@ -305,14 +305,6 @@ namespace RFIDKioskMachine
         /// </summary>
         private void CreateTransFromTags(IEnumerable<RFIDTagInfo> tags)
         {
-            // With nobody logged in, reads are dropped and the ignore list is emptied. A tag still
-            // in the field is then processed again after the next login.
-            if (string.IsNullOrEmpty(ATRLiteManager.Global.CurrentEmployee))
-            {
-                ClearCurrentTags();
-                return;
-            }
-
             var newTags = new List<string>();
             // Marking the tags as seen inside the same lock that filters them keeps two
             // overlapping reader callbacks from both creating a transaction for one tag.
