@@ -4,6 +4,7 @@
 // is offline, as an unreachable database would.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using ValviVik.ATR.MachineManagement;
 using ValviVik.CribMaster.Data;
@@ -41,7 +42,7 @@ namespace Csla.WORMapper
 
         private static IEnumerable<T> Where(string column, object value)
         {
-            return Rows().Where(r => string.Equals(HostData.Read(r, column), Convert.ToString(value), StringComparison.OrdinalIgnoreCase)).ToList();
+            return GetReadOnlyList(new[] { Convert.ToString(value, CultureInfo.InvariantCulture) }, column);
         }
 
         private static IEnumerable<T> Rows()
