@@ -1003,8 +1003,8 @@ namespace RFIDKioskMachine
 
         /// <summary>
         /// Blocks the calling thread for 20 seconds while it collects distinct tags and counts
-        /// repeat replies. The normal handler is removed and is not added back here, and the
-        /// collecting lambda stays subscribed.
+        /// repeat replies. Then the collecting handler is removed, the normal handler is added
+        /// back unless admin mode holds the reader, and harvesting starts again.
         /// </summary>
         public void StartDiscovery()
         {
@@ -1014,7 +1014,7 @@ namespace RFIDKioskMachine
             int interval = 20000;
 
             _reader.TagListChanged -= _reader_TagListChanged;
-            _reader.TagListChanged += (reader, list) =>
+            Action<IRFIDTagReader, List<RFIDTagInfo>> collect = (reader, list) =>
             {
                 foreach (var tag in list)
                 {
@@ -1032,10 +1032,15 @@ namespace RFIDKioskMachine
                     }
                 }
             };
+            _reader.TagListChanged += collect;
             _reader.StartHarvesting();
 
             Thread.Sleep(interval);
             _reader.StopHarvesting();
+            _reader.TagListChanged -= collect;
+            if (_currentController == null)
+                _reader.TagListChanged += _reader_TagListChanged;
+            _reader.StartHarvesting();
 
             OnDiscoveryReport(tags);
         }
