@@ -98,16 +98,16 @@ namespace RFIDKioskMachine
             Log("Adding custom screen flow logic");
 
             //From LOGIN to LOGIN.
-            var s_table1 = new List<UIController.States>(transitionTable.Where(o => o.Value.ContainsKey(UIController.Transitions.Login)).Select(o => o.Key));
-            foreach (var state in s_table1)
+            var loginStates = new List<UIController.States>(transitionTable.Where(o => o.Value.ContainsKey(UIController.Transitions.Login)).Select(o => o.Key));
+            foreach (var state in loginStates)
             {
                 transitionTable[state][UIController.Transitions.Login] = KioskLoginAccepted;
             }
 
             //From TAGS or TAGS_ASSIGN to TRANSDETAIL.
-            var s_table2 = new List<UIController.States>(transitionTable.Where(o => o.Value.ContainsKey(UIController.Transitions.ValidTag) ||
+            var tagStates = new List<UIController.States>(transitionTable.Where(o => o.Value.ContainsKey(UIController.Transitions.ValidTag) ||
                 o.Value.ContainsKey(UIController.Transitions.TagOrSerialEntry)).Select(o => o.Key));
-            foreach (var state in s_table2)
+            foreach (var state in tagStates)
             {
                 if (transitionTable[state].ContainsKey(UIController.Transitions.ValidTag))
                 {
@@ -127,8 +127,8 @@ namespace RFIDKioskMachine
             };
 
             //From SELECTCC to LOGIN.
-            var s_table3 = new List<UIController.States>(transitionTable.Where(o => o.Value.ContainsKey(UIController.Transitions.CostCenters)).Select(o => o.Key));
-            foreach (var state in s_table3)
+            var costCenterStates = new List<UIController.States>(transitionTable.Where(o => o.Value.ContainsKey(UIController.Transitions.CostCenters)).Select(o => o.Key));
+            foreach (var state in costCenterStates)
             {
                 // The previous handler is captured so the new one can run the kiosk step and then
                 // the normal cost center flow.
