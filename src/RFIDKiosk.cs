@@ -58,9 +58,9 @@ namespace RFIDKioskMachine
         /// non-RFID ones. Download merges tag data. Any other phase returns null, meaning there is
         /// no kiosk-specific work.
         /// </summary>
-        private Action Global_Syncing(ATRLiteManager arg1, ATRLiteManager.SyncState arg2)
+        private Action Global_Syncing(ATRLiteManager manager, ATRLiteManager.SyncState state)
         {
-            switch (arg2)
+            switch (state)
             {
                 case ATRLiteManager.SyncState.Upload: return () =>
                     {
@@ -230,23 +230,23 @@ namespace RFIDKioskMachine
             _reader.Initialize();
 
             if (_reader is IReportTemperature)
-                ((IReportTemperature)_reader).TemperatureReport += AccuportMachine_TemperatureReport;
+                ((IReportTemperature)_reader).TemperatureReport += _reader_TemperatureReport;
 
             _reader.StartHarvesting();
         }
 
-        void AccuportMachine_TemperatureReport(IReportTemperature arg1, Temperature arg2)
+        void _reader_TemperatureReport(IReportTemperature reader, Temperature temperature)
         {
             string temp = string.Format(
                     global::CommonResources.ATRMessage.Current_reader_temperature_0_F_1_C,
-                    arg2.ConvertTo(Temperature.Units.Fahrenheight),
-                    arg2.ConvertTo(Temperature.Units.Celsius));
+                    temperature.ConvertTo(Temperature.Units.Fahrenheight),
+                    temperature.ConvertTo(Temperature.Units.Celsius));
 
             if (_currentController != null)
                 _currentController.AddStatusMessage(temp);
         }
 
-        void _reader_TagListChanged(IRFIDTagReader arg1, List<RFIDTagInfo> tags)
+        void _reader_TagListChanged(IRFIDTagReader reader, List<RFIDTagInfo> tags)
         {
             try
             {
