@@ -136,12 +136,12 @@ namespace RFIDKioskMachine
                 transitionTable[state][UIController.Transitions.CostCenters] = () =>
                 {
                     //remove pending transactions in progress.
-                    var wips = ATRLiteManager.Global.GetPendingTransactionsInProgress().Select(t => t);
+                    var wips = ATRLiteManager.Global.GetPendingTransactionsInProgress();
                     foreach (var wip in wips)
                     {
                         // In-progress transactions with no mode are given mode 0 before saving.
                         if (!wip.Mode.HasValue)
-                            wip.Mode = (byte)0;
+                            wip.Mode = 0;
                     }
                     ATRLiteManager.Global.SavePendingTranses(Crib, ATRLiteManager.Global.CurrentEmployee);
 
@@ -371,7 +371,7 @@ namespace RFIDKioskMachine
             // thread. A badge seen in this same batch may therefore not be logged in yet.
             if (!string.IsNullOrEmpty(ATRLiteManager.Global.CurrentEmployee))
             {
-                var tagValues = newTags.Select(o => o).Distinct();
+                var tagValues = newTags.Distinct();
                 IEnumerable<AccuportMachine.TempTagHolder> tempTags = null;
                 // With FullTagSync the whole tag table is cached locally, so the lookup never
                 // touches the database. Otherwise it queries VRFIDSTATUS, and a failed query marks
@@ -400,7 +400,7 @@ namespace RFIDKioskMachine
                 if (tempTags == null)
                     tempTags = new List<AccuportMachine.TempTagHolder>();
 
-                var goodTags = newTags.Distinct().Select(o => o).Distinct();
+                var goodTags = newTags.Distinct();
 
                 foreach (var goodTag in goodTags)
                 {
