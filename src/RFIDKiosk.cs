@@ -960,8 +960,8 @@ namespace RFIDKioskMachine
         /// </summary>
         private bool IsHex(string data)
         {
-            return (from o in data select new { C = o, Bit = (byte)o }).All(a =>
-                (a.Bit >= 48 && a.Bit <= 57) || (a.Bit >= 65 && a.Bit <= 70));
+            return data.Select(o => (byte)o).All(bit =>
+                (bit >= 48 && bit <= 57) || (bit >= 65 && bit <= 70));
         }
 
         private bool IsGoodLength(string data)
